@@ -9,7 +9,7 @@ namespace Seagull.Mobile.PrintPortal
 		{
 			if (Device.RuntimePlatform != "WinPhone")
 			{
-				Properties.AppResources.Culture = DependencyService.Get<ILocalization>().GetPreferredCulture();
+				Seagull.Mobile.PrintPortal.Properties.AppResources.Culture = DependencyService.Get<ILocalization>().GetPreferredCulture();
 			}
 
 			MainPage = new RootPage();

@@ -173,7 +173,7 @@ namespace Seagull.Mobile.PrintPortal
                             PrintPortalWebViewPage webViewPage = currentDetailPage.CurrentPage as PrintPortalWebViewPage;
                             if ( webViewPage != null )
                             {
-                                webViewPage.ReloadSiteIfFailed( this );
+                                webViewPage.ReloadSiteIfFailed( this, EventArgs.Empty );
                             }
                         }
                     }

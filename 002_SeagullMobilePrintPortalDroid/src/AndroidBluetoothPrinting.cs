@@ -6,6 +6,8 @@ using Android.Util;
 using Java.Util;
 using Seagull.Mobile.PrintPortal.Droid;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidBluetoothPrinting))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

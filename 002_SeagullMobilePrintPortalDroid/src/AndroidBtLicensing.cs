@@ -2,6 +2,8 @@ using Seagull.Mobile.PrintPortal.Droid;
 using Android.Bluetooth;
 using System.Net.NetworkInformation;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidBtLicensing))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using Android.Util;
 using Seagull.Mobile.PrintPortal.Droid;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidIPPrinting))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

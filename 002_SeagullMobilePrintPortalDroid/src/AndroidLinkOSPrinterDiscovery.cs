@@ -7,6 +7,8 @@ using LinkOS.Plugin.Abstractions;
 using Android.Util;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidLinkOSPrinterDiscovery))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     public class AndroidLinkOSPrinterDiscovery : ILinkOSPrinterDiscovery

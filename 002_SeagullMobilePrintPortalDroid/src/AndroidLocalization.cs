@@ -1,6 +1,8 @@
 using System.Globalization;
 using Android.Content;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidLocalization))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using Android.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidLogging))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

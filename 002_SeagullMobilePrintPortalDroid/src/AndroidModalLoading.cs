@@ -3,6 +3,8 @@ using Android.App;
 using Seagull.Mobile.PrintPortal.Properties;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidModalLoading))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Seagull.Mobile.PrintPortal;
 using Seagull.Mobile.PrintPortal.Droid;
 using Android.Preferences;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidNativeSettings))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>

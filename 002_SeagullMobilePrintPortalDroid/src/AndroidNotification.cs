@@ -7,6 +7,8 @@ using Android.Widget;
 
 using R = Seagull.Mobile.PrintPortal.Droid.Resource;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Seagull.Mobile.PrintPortal.Droid.AndroidNotification))]
+
 namespace Seagull.Mobile.PrintPortal.Droid
 {
     /// <summary>
