@@ -63,6 +63,14 @@ namespace Seagull.Mobile.PrintPortal.Tests
         }
 
         /// <summary>
+        /// Adds a site of a server with one folder and no sign-in through the first-run wizard; it opens at once.
+        /// </summary>
+        public string AddSite(Uri root)
+        {
+            return Run("type EntrySiteRootURI " + root, "tap Next", "tap Finish");
+        }
+
+        /// <summary>
         /// Waits, a second at a time, until the screen shows the text.
         /// </summary>
         public string WaitFor(string text, int seconds = 30)

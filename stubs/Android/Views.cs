@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -76,6 +77,8 @@ namespace Android.Webkit
         public string Url { get; private set; }
         public string Title { get; private set; }
         public string Status { get; private set; }
+        /// <summary>The page's links: text and address.</summary>
+        public List<KeyValuePair<string, string>> Links { get; } = new List<KeyValuePair<string, string>>();
         public WebChromeClient WebChromeClient { get; private set; }
 
         /// <summary>
@@ -138,23 +141,28 @@ namespace Android.Webkit
             Interlocked.Increment(ref PhoneState.Busy);
             try
             {
-                string status, title = string.Empty;
+                string status, html = string.Empty;
                 try
                 {
                     using (var response = await Http.GetAsync(url))
                     {
                         status = string.Format("{0} {1}", (int)response.StatusCode, response.ReasonPhrase);
-                        var match = Regex.Match(await response.Content.ReadAsStringAsync(), "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                        title = match.Success ? match.Groups[1].Value.Trim() : string.Empty;
+                        html = await response.Content.ReadAsStringAsync();
                     }
                 }
                 catch (Exception ex)
                 {
                     status = "error: " + ex.Message;
                 }
+                var title = Regex.Match(html, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                Title = title.Success ? title.Groups[1].Value.Trim() : string.Empty;
+                Links.Clear();
+                foreach (Match link in Regex.Matches(html, "<a href=\"([^\"]*)\">([^<]*)</a>", RegexOptions.IgnoreCase))
+                {
+                    Links.Add(new KeyValuePair<string, string>(WebUtility.HtmlDecode(link.Groups[2].Value), new Uri(new Uri(url), WebUtility.HtmlDecode(link.Groups[1].Value)).AbsoluteUri));
+                }
                 Url = url;
                 Status = status;
-                Title = title;
                 _client?.OnPageFinished(this, url);
             }
             finally

@@ -249,6 +249,13 @@ namespace AndroidDevice
                     }
                 }
             }
+            var web = FindWebView((ViewGroup)_activity.FindViewById(Android.Resource.Id.Content));
+            var link = web?.Links.FirstOrDefault(l => l.Key == name);
+            if (link?.Value != null)
+            {
+                web.LoadUrl(link.Value.Value);
+                return null;
+            }
             return "nothing to tap named " + name;
         }
 
@@ -405,6 +412,10 @@ namespace AndroidDevice
                         case HybridWebView web:
                             var control = (Platform.GetRenderer(web) as HybridWebViewRenderer)?.Control;
                             screen.AppendLine(control?.Url == null ? "web: (nothing loaded)" : string.Format("web: {0} [{1}] \"{2}\"", control.Url, control.Status, control.Title));
+                            foreach (var link in control?.Links ?? Enumerable.Empty<KeyValuePair<string, string>>())
+                            {
+                                screen.AppendLine("  link [" + link.Key + "]");
+                            }
                             break;
                     }
                 }
