@@ -42,6 +42,8 @@ namespace Seagull.Mobile.PrintPortal.Tests
                 Network = printerEndpoint == null ? new string[0] : new[] { printerEndpoint },
                 GrantedPermissions = new string[0]
             }));
+            // A new phone is a new app process: nothing is left of an earlier discovery.
+            LinkOSPrinterDiscoverer.DiscoveredPrinters = null;
             Phone = new Phone(deviceFile);
             Screen = Phone.Start();
         }

@@ -174,7 +174,7 @@ namespace AndroidDevice
                     Find<Picker>(target).SelectedIndex = int.Parse(args[1]);
                     return null;
                 case "menu":
-                    ((MasterDetailPage)Xamarin.Forms.Application.Current.MainPage).IsPresented = true;
+                    ((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).IsPresented = true;
                     return null;
                 case "back":
                     _activity.OnBackPressed();
@@ -309,7 +309,7 @@ namespace AndroidDevice
         {
             var main = Xamarin.Forms.Application.Current.MainPage;
             var page = main.Navigation.ModalStack.LastOrDefault()
-                ?? (main is MasterDetailPage root ? (root.IsPresented ? root.Master : root.Detail) : main);
+                ?? (main is FlyoutPage root ? (root.IsPresented ? root.Flyout : root.Detail) : main);
             while (page is NavigationPage navigation)
             {
                 page = navigation.CurrentPage;
