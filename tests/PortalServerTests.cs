@@ -21,11 +21,7 @@ namespace Seagull.Mobile.PrintPortal.Tests
             Assert.Equal(Results.TooOld, await Validate("--Build", "3000"));
             Assert.Equal(Results.Invalid, await Validate("--ProductName", "Other"));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Assert.Equal(Results.Invalid, await PrintPortalSite.ValidateSiteRootUri(new Uri($"http://127.0.0.1:{port}/BarTender/")));
+            Assert.Equal(Results.Invalid, await PrintPortalSite.ValidateSiteRootUri(new Uri(ClosedPortRoot())));
         }
 
         [Fact]
@@ -39,6 +35,11 @@ namespace Seagull.Mobile.PrintPortal.Tests
             Assert.Equal(root + "Account/Login?ReturnUrl=../PrintPortal", await Browse(server, false, true));
             Assert.Equal(root + "PrintPortal/Shipping", await Browse(server, true, false));
             Assert.Equal(root + "Account/Login?ReturnUrl=../PrintPortal/Shipping", await Browse(server, true, true));
+
+            // Without the site data the folder can't be found: the portal root is browsed.
+            string closed = ClosedPortRoot();
+            var down = new PrintPortalSite { RootSiteURI = new Uri(closed), EnableDefaultRootFolder = true, DefaultRootFolderName = "Shipping" };
+            Assert.Equal(closed + "PrintPortal", (await down.GetInitialBrowseURI()).ToString());
         }
 
         [Fact]
@@ -56,6 +57,15 @@ namespace Seagull.Mobile.PrintPortal.Tests
 
             byte[] data = licenses.ValidateAndDecryptPrintCodeForIPPrinter(code, "ZD420", "127.0.0.1", 9100);
             Assert.Equal("^XA^FDHello^FS^XZ", Encoding.UTF8.GetString(data));
+        }
+
+        private static string ClosedPortRoot()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return $"http://127.0.0.1:{port}/BarTender/";
         }
 
         private static async Task<Results> Validate(params string[] settings)

@@ -175,11 +175,14 @@ namespace Seagull.Mobile.PrintPortal
 					//Figure out the browse URI the configured Root Folder
 					string rootRelativeBrowseURI = string.Empty;
 					string rootAbsoluteBrowseURI = string.Empty;
-					foreach (PrintPortalRootFolderProperties rootFoldersConfiguration in siteProperties.RootFolders) {
-						if (rootFoldersConfiguration.Name == this.DefaultRootFolderName) {
-							rootRelativeBrowseURI = rootFoldersConfiguration.RelativeBrowseURI;
-							rootAbsoluteBrowseURI = rootFoldersConfiguration.AbsoluteBrowseURI;
-							break;
+					//Without the site properties no folder is found, and the fallback below is used
+					if (siteProperties != null) {
+						foreach (PrintPortalRootFolderProperties rootFoldersConfiguration in siteProperties.RootFolders) {
+							if (rootFoldersConfiguration.Name == this.DefaultRootFolderName) {
+								rootRelativeBrowseURI = rootFoldersConfiguration.RelativeBrowseURI;
+								rootAbsoluteBrowseURI = rootFoldersConfiguration.AbsoluteBrowseURI;
+								break;
+							}
 						}
 					}
 

@@ -89,11 +89,14 @@ namespace Seagull.Mobile.PrintPortal.Droid
                 });
             };
 
-            // API 19 is the first level where WebView remote debugging is available.
+#if DEBUG
+            // API 19 is the first level where WebView remote debugging is available. Release builds
+            // leave it off, so no debug connection reaches the site's pages.
             if ((int)Android.OS.Build.VERSION.SdkInt >= 19)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
+#endif
 
             Xamarin.Forms.Forms.Init(this, bundle);
 
