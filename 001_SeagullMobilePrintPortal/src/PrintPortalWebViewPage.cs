@@ -127,7 +127,7 @@ namespace Seagull.Mobile.PrintPortal
                 VerticalOptions = LayoutOptions.FillAndExpand
             };
 
-            var clientPrintingSupport = new ClientPrintingSpport();
+            var clientPrintingSupport = new ClientPrintingSupport();
             var linkOSPrinterDiscoverer = new LinkOSPrinterDiscoverer();
 
             // Native functions answer the page synchronously with an array of return values; the

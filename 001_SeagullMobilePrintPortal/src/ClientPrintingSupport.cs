@@ -11,7 +11,7 @@ namespace Seagull.Mobile.PrintPortal
     /// Bridges a server's printer JSON to the platform printing services: lists printers, builds
     /// license requests and prints from server-issued print codes.
     /// </summary>
-    public class ClientPrintingSpport
+    public class ClientPrintingSupport
     {
         private const string LOGNAME = "PrintPortalClientPrintingSupport";
         private ILogging _log;
@@ -19,7 +19,7 @@ namespace Seagull.Mobile.PrintPortal
         private IBluetoothPrinting _bluetoothSupport;
         private IIPPrinting _ipPrintingSupport;
 
-        public ClientPrintingSpport()
+        public ClientPrintingSupport()
         {
             // Platform services are resolved once here; every public method assumes they were
             // registered, as a missing one surfaces as a null reference on first use.
