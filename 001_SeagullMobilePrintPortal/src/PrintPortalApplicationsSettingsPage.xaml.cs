@@ -36,14 +36,14 @@ namespace Seagull.Mobile.PrintPortal
         {
             // The entry is enabled and filled only when the switch is on, so a stored password is
             // not shown while the feature is off.
-            bool Enablerequirelogin = _settings.EnableManageSitePassword;
+            bool enableManageSitePassword = _settings.EnableManageSitePassword;
 
             // Start with the toggle value, the entry being disabled or not depends on its state
-            SwitchEnableManageSitePassword.IsToggled = Enablerequirelogin;
-            EntryManageSitePassword.IsEnabled = Enablerequirelogin;
+            SwitchEnableManageSitePassword.IsToggled = enableManageSitePassword;
+            EntryManageSitePassword.IsEnabled = enableManageSitePassword;
 
             // Set the password value to the entry, or blank, depending on the toggle
-            EntryManageSitePassword.Text = Enablerequirelogin ? _settings.ManageSitePassword : string.Empty;
+            EntryManageSitePassword.Text = enableManageSitePassword ? _settings.ManageSitePassword : string.Empty;
         }
 
         /// <summary>

@@ -101,9 +101,9 @@ namespace Seagull.Mobile.PrintPortal
 				result.Add (userInputDefaultHttpUri);
 			}
 
-			Uri userInputDefaultHSUri = SanitizeSiteRootUri(GenerateDefaultURIFromOnlyServerName(userInput, true));
-			if (userInputDefaultHSUri != null) {
-				result.Add(userInputDefaultHSUri);
+			Uri userInputDefaultHttpsUri = SanitizeSiteRootUri(GenerateDefaultURIFromOnlyServerName(userInput, true));
+			if (userInputDefaultHttpsUri != null) {
+				result.Add(userInputDefaultHttpsUri);
 			}
 
 			return result;

@@ -21,7 +21,7 @@ namespace Seagull.Mobile.PrintPortal
 
         private PrintPortalSite _model;
             
-        private bool _onIniitalLoad;
+        private bool _onInitialLoad;
         private bool _didLoadSite;
 
         public PrintPortalWebViewPage(PrintPortalSite model)
@@ -95,12 +95,12 @@ namespace Seagull.Mobile.PrintPortal
         /// </summary>
         private void WebViewLoadFinished(object sender, EventArgs e)
         {
-            if(!_onIniitalLoad)
+            if(!_onInitialLoad)
             {
                 return;
             }
 
-            _onIniitalLoad = false;
+            _onInitialLoad = false;
             _didLoadSite = true;
             // Detaching after the first load keeps automatic sign-in from being injected again on
             // every later page the portal loads.
@@ -207,13 +207,13 @@ namespace Seagull.Mobile.PrintPortal
                 return;
             }
 
-            var iiintial = await _model.GetInitialBrowseURI();
+            var initialBrowseUri = await _model.GetInitialBrowseURI();
 
             // The flag and handler are set before assigning Uri so the load-finished event from
             // this navigation is not missed.
-            _onIniitalLoad = true;
+            _onInitialLoad = true;
             _webView.LoadFinished += WebViewLoadFinished;
-            _webView.Uri = iiintial;
+            _webView.Uri = initialBrowseUri;
         }
 
         /// <summary>

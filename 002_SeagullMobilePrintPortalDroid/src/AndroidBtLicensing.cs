@@ -34,15 +34,15 @@ namespace Seagull.Mobile.PrintPortal.Droid
                     {
                         // The bytes are packed little-endian into 48 bits: bytes 01-02-03-04-05-06
                         // give 0x060504030201, which is 6618611909121.
-                        long bluetoothId = 0;
-                        bluetoothId |= ((long)bytes[0] & 0xffL) << 0;
-                        bluetoothId |= ((long)bytes[1] & 0xffL) << 8;
-                        bluetoothId |= ((long)bytes[2] & 0xffL) << 16;
-                        bluetoothId |= ((long)bytes[3] & 0xffL) << 24;
-                        bluetoothId |= ((long)bytes[4] & 0xffL) << 32;
-                        bluetoothId |= ((long)bytes[5] & 0xffL) << 40;
+                        long hardwareId = 0;
+                        hardwareId |= ((long)bytes[0] & 0xffL) << 0;
+                        hardwareId |= ((long)bytes[1] & 0xffL) << 8;
+                        hardwareId |= ((long)bytes[2] & 0xffL) << 16;
+                        hardwareId |= ((long)bytes[3] & 0xffL) << 24;
+                        hardwareId |= ((long)bytes[4] & 0xffL) << 32;
+                        hardwareId |= ((long)bytes[5] & 0xffL) << 40;
 
-                        return bluetoothId.ToString();
+                        return hardwareId.ToString();
                     }
                 }
             }
