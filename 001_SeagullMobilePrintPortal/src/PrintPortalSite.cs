@@ -161,16 +161,14 @@ namespace Seagull.Mobile.PrintPortal
 		{
 			if (this.EnableDefaultRootFolder == false && this.EnableAutomaticAuthentication == false) {
 				//Windows Authentication and no Root Folder specified, direct to PrintPortal root
-				Uri defaultBrowseUri = new Uri (this.RootSiteURI, DEFAULT_ROOT_FOLDER_BROWSE_RELATIVE_PATH);
-				return defaultBrowseUri;
+				return new Uri (this.RootSiteURI, DEFAULT_ROOT_FOLDER_BROWSE_RELATIVE_PATH);
 			} else {
 				PrintPortalSiteServerProperties siteProperties = await GetSiteServerProperties (this.RootSiteURI);
 				if (this.EnableDefaultRootFolder == false && this.EnableAutomaticAuthentication == true) {
 					//User is requesting to browse anonymously, server uses Forms authentication
 					//Use the provided login URI to redirect to the login page, tell it to come back to the root PrintPortal folder on a successful login
 					string loginUri = string.Format (LOGIN_PAGE_RELATIVE_URI, DEFAULT_ROOT_FOLDER_BROWSE_FROM_ACCOUNT_PAGE_RELATIVE_PATH);
-					Uri browseUri = new Uri (this.RootSiteURI, loginUri);
-					return browseUri;
+					return new Uri (this.RootSiteURI, loginUri);
 				} else {
 					//Figure out the browse URI the configured Root Folder
 					string rootRelativeBrowseURI = string.Empty;
@@ -191,21 +189,18 @@ namespace Seagull.Mobile.PrintPortal
 						//User has configured a default root folder, and we aren't using Forms authentication
 						//Load content from the specified root folder
 						if (string.IsNullOrEmpty (rootAbsoluteBrowseURI) == false) {
-							Uri defaultBrowseUri = new Uri (rootAbsoluteBrowseURI);
-							return defaultBrowseUri;
+							return new Uri (rootAbsoluteBrowseURI);
 						}
 					} else if (this.EnableDefaultRootFolder == true && this.EnableAutomaticAuthentication == true) {
 						//User has configured a default root folder and authentication
 						//Use the provided login URI to redirect to the login page, tell it to come back to the root folder on a successful login
 						if (string.IsNullOrEmpty (rootRelativeBrowseURI) == false) {
 							string loginUri = string.Format (LOGIN_PAGE_RELATIVE_URI, rootRelativeBrowseURI);
-							Uri browseUri = new Uri (this.RootSiteURI, loginUri);
-							return browseUri;
+							return new Uri (this.RootSiteURI, loginUri);
 						}
 					}
 
-					Uri fallbackBrowseUri = new Uri (this.RootSiteURI, DEFAULT_ROOT_FOLDER_BROWSE_RELATIVE_PATH);
-					return fallbackBrowseUri;
+					return new Uri (this.RootSiteURI, DEFAULT_ROOT_FOLDER_BROWSE_RELATIVE_PATH);
 				}
 			}
 		}

@@ -145,10 +145,9 @@ namespace Seagull.Mobile.PrintPortal
             });
             _webView.RegisterNativeFunction("CreatePrintLicense", (string input) =>
             {
-                var license = clientPrintingSupport.CreatePrintLicense(input);
-                return new object[]		// The method should return and array containing return values
+                return new object[]		// The method should return an array containing return values
                 {
-                    license
+                    clientPrintingSupport.CreatePrintLicense(input)
                 };
             });                        
             // Callbacks return nothing to the page directly; the result is delivered later by

@@ -16,7 +16,7 @@ namespace Seagull.Mobile.PrintPortal.Droid
     public class AndroidBluetoothPrinting : IBluetoothPrinting
     {
         /// <summary>
-        /// A known stock Android API
+        /// The well-known Serial Port Profile UUID, for RFCOMM connections to printers
         /// </summary>
         static UUID SPP_UUID = UUID.FromString("00001101-0000-1000-8000-00805f9b34fb");
 

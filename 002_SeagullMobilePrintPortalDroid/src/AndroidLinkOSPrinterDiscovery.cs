@@ -21,7 +21,7 @@ namespace Seagull.Mobile.PrintPortal.Droid
         /// </summary>
         private readonly string[] PERMISSIONS_COARSE_LOCATION =
         {
-            "android.permission.ACCESS_COARSE_LOCATION"
+            Android.Manifest.Permission.AccessCoarseLocation
         };
 
         /// <summary>

@@ -92,7 +92,7 @@ namespace Seagull.Mobile.PrintPortal.Droid
 #if DEBUG
             // API 19 is the first level where WebView remote debugging is available. Release builds
             // leave it off, so no debug connection reaches the site's pages.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 19)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Kitkat)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
@@ -130,7 +130,7 @@ namespace Seagull.Mobile.PrintPortal.Droid
             {
                 // A cancelled pick or missing intent sends null, so the page's upload finishes
                 // instead of waiting forever.
-                Java.Lang.Object result = intent == null || (int)resultCode != (int)Result.Ok ? null : intent.Data;
+                Java.Lang.Object result = intent == null || resultCode != Result.Ok ? null : intent.Data;
                 _uploadMessageCallback.OnReceiveValue(result);
                 // Cleared so each callback gets exactly one value.
                 _uploadMessageCallback = null;

@@ -334,6 +334,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
+        Kitkat = 19,
         P = 28
     }
 
